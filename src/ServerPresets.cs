@@ -21,6 +21,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(ServerPresets.Mod), "Server Presets", ServerPresets.Mod.Version, "Server Presets developers")]
+
 namespace ServerPresets
 {
     // One saved combination of a server name and a server description.
@@ -239,7 +241,7 @@ namespace ServerPresets
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static string NameImpl()
         {
-            return LabFusion.Preferences.Server.SavedServerSettings.ServerName?.Value;
+            return LabFusion.Preferences.Server.SavedServerSettings.ServerName.Value;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
