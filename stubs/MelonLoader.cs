@@ -4,7 +4,6 @@
  * registers a mod, and the user data folder.
  */
 using System;
-using System.IO;
 using System.Reflection;
 
 namespace MelonLoader
@@ -64,8 +63,7 @@ namespace MelonLoader.Utils
 {
     public static class MelonEnvironment
     {
-        // The loader keeps UserData beside the game; the host may point it elsewhere.
-        public static string UserDataDirectory { get; set; } =
-            Path.Combine(Directory.GetCurrentDirectory(), "UserData");
+        // The loader keeps UserData beside the game; the host sets it.
+        public static string UserDataDirectory { get; set; }
     }
 }
