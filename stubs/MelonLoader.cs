@@ -9,22 +9,18 @@ using System.Reflection;
 namespace MelonLoader
 {
     /// <summary>
-    /// Names the mod type of an assembly, which the loader creates.
+    /// Names the mod type of an assembly, which the loader creates. The version and author are not kept.
     /// </summary>
     [AttributeUsage(AttributeTargets.Assembly)]
     public class MelonInfoAttribute : Attribute
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
     }
 
