@@ -269,15 +269,15 @@ namespace ServerPresets
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void OnServerStarted(System.Action a)
+        internal static void OnServerStarted(Action a)
         {
             // The wrapper catches errors, so a failing preset never throws back into Fusion's
             // event. Each call adds another handler, and Mod calls it once.
-            MultiplayerHooking.OnStartedServer += new ServerEvent(() =>
+            MultiplayerHooking.OnStartedServer += () =>
             {
                 try { a(); }
                 catch (Exception e) { Mod.Log.Warning("hosting preset failed: " + e.Message); }
-            });
+            };
         }
     }
 
